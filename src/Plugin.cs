@@ -75,7 +75,7 @@ public class Plugin : BaseUnityPlugin
     private void OnDestroy()
     {
         ContractStore.Shutdown();
-        _harmony.UnpatchSelf();
+        _harmony.UnpatchAll(PluginGuid);
     }
 
     private static string PluginVersionOf(string guid)
