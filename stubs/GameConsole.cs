@@ -47,14 +47,15 @@ public class Console
                 Print("Trading with " + Localization.instance.Localize(trader.m_name));
                 break;
             case "type":
-                // The filter the player clicked into: the last one in the window.
+                // The filter the player clicked into: the last one in the window, drawn on top.
                 var field = StoreGui.IsVisible() ? Active(store.m_rootPanel.transform).Select(t => t.GetComponent<TMP_InputField>()).LastOrDefault(f => f != null) : null;
                 if (field == null) { Print("No text field to type into."); return; }
                 field.ActivateInputField();
                 field.text = string.Join(" ", args);
                 break;
             case "click":
-                var target = StoreGui.IsVisible() ? Active(store.m_rootPanel.transform).FirstOrDefault(t => t.name == string.Join(" ", args)) : null;
+                // Of two objects with that name, the one drawn on top: the last in the window.
+                var target = StoreGui.IsVisible() ? Active(store.m_rootPanel.transform).LastOrDefault(t => t.name == string.Join(" ", args)) : null;
                 var button = target?.GetComponent<Button>();
                 if (button == null) { Print("Nothing to click called " + string.Join(" ", args)); return; }
                 if (!button.interactable) { Print(target.name + " is disabled"); return; }
