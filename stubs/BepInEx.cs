@@ -133,8 +133,7 @@ namespace BepInEx.Configuration
 
     public class SettingChangedEventArgs : EventArgs
     {
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) => ChangedSetting = changedSetting;
-        public ConfigEntryBase ChangedSetting { get; }
+        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { }
     }
 
     // The file: [section] headers, "## description" comments and "Key = value" lines.

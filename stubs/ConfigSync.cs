@@ -17,9 +17,8 @@ namespace ConditionalConfigSync
 
     public class ConfigSync
     {
-        public ConfigSync(string name) => Name = name;
+        public ConfigSync(string name) { }
 
-        public string Name { get; }
         public string DisplayName { get; set; }
         public string CurrentVersion { get; set; }
         public string MinimumRequiredVersion { get; set; }

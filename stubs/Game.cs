@@ -196,9 +196,9 @@ public class Trader : MonoBehaviour
         public EffectList m_buyPlayerEffects = new EffectList();
     }
 
-    public class TraderUseItem { public ItemDrop m_prefab; }
+    public class TraderUseItem { }
 
-    public class ConditionalDialog { public string m_key = ""; }
+    public class ConditionalDialog { }
 
     // The stock on offer now: items whose world key, if any, is set.
     [MethodImpl(MethodImplOptions.NoInlining)]
