@@ -155,9 +155,9 @@ namespace TraderContracts.Tests
         }
 
         [Fact]
-        public void Own_key_as_a_global_key_is_allowed_and_required_contracts_resolve()
+        public void Required_contracts_resolve_to_item_keys()
         {
-            var c = Assert.Single(Sample.Catalog(Sample.Yaml("contract: stone|required globalkey: TC_Stone|required contract: timber, Wood, Ghost")).Contracts);
+            var c = Assert.Single(Sample.Catalog(Sample.Yaml("contract: stone|required contract: timber, Wood, Ghost")).Contracts);
             Assert.Equal("Stone", c.Item);
             Assert.Equal(new[] { "TC_Wood", "TC_Ghost" }, c.ContractKeys);
         }

@@ -198,9 +198,8 @@ namespace TraderContracts.Core
                     if (!contractKeys.Contains(key)) contractKeys.Add(key);
                 }
                 var ownKey = Keys.ForItem(item.Name);
-                // Only contract keys and player keys are checked for the row's own key; global
-                // keys are not.
-                if (contractKeys.Contains(ownKey) || playerKeys.Contains(ownKey))
+                // Contract keys, player keys and global keys are all checked for the row's own key.
+                if (contractKeys.Contains(ownKey) || playerKeys.Contains(ownKey) || globalKeys.Contains(ownKey))
                 {
                     skipped.Add(place + ": requires its own contract, so it could never be offered");
                     continue;
