@@ -9,7 +9,7 @@
 using System;
 using BepInEx.Configuration;
 using ConditionalConfigSync;
-using global::TraderContracts.Core;
+using TraderContracts.Core;
 using UnityEngine;
 
 namespace TraderContracts;
@@ -132,7 +132,7 @@ internal static class PluginConfig
             $"debug={DebugLogging.Value}, sourceOfTruth={Sync.IsSourceOfTruth}";
     }
 
-    public static event System.Action Changed;
+    public static event Action Changed;
 
     /// <summary>
     /// Handler exceptions are caught and logged so a failing listener cannot break the config event

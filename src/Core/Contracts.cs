@@ -42,7 +42,7 @@ namespace TraderContracts.Core
             PlayerKeys = playerKeys;
             ContractKeys = contractKeys;
             Name = name ?? "";
-            Biome = TraderContracts.Core.Biomes.FromKeys(globalKeys.Concat(playerKeys));
+            Biome = Biomes.FromKeys(globalKeys.Concat(playerKeys));
         }
 
         public string Item { get; }
@@ -141,8 +141,8 @@ namespace TraderContracts.Core
             // Example: Swamp (base 4), value 5 and stack 20 give a unit price of max(4, 15) = 15,
             // so 300. A negative value counts as 0, so the base price wins. The long arithmetic
             // means value 1000000000 with stack 10 caps at int.MaxValue instead of overflowing.
-            long unitPrice = System.Math.Max(1L, System.Math.Max((long)Biomes.BasePricePerItem(biome), (long)3 * System.Math.Max(0, itemValue)));
-            return (int)System.Math.Min((long)int.MaxValue, unitPrice * stack);
+            long unitPrice = Math.Max(1L, Math.Max(Biomes.BasePricePerItem(biome), 3L * Math.Max(0, itemValue)));
+            return (int)Math.Min(int.MaxValue, unitPrice * stack);
         }
 
         /// <summary>
@@ -208,7 +208,7 @@ namespace TraderContracts.Core
                 // The biome is worked out here, as Contract does, because the default prices below
                 // need it before construction.
                 var biome = Biomes.FromKeys(globalKeys.Concat(playerKeys));
-                contracts.Add(new TraderContracts.Core.Contract(
+                contracts.Add(new Contract(
                     item.Name,
                     row.Enabled,
                     row.ContractPrice ?? Biomes.DefaultContractPrice(biome),

@@ -138,7 +138,7 @@ namespace TraderContracts.Network
                     // List changes nothing: it returns the sorted contract keys followed by the
                     // player's biome unlock keys.
                     answer.Owned.AddRange(owned);
-                    answer.Owned.AddRange(player.GetUniqueKeys().Where(Biomes.IsUnlockKey).ToList());
+                    answer.Owned.AddRange(player.GetUniqueKeys().Where(Biomes.IsUnlockKey));
                     break;
 
                 default:

@@ -157,7 +157,7 @@ namespace TraderContracts.Traders
         /// </summary>
         public static void AddLocalization()
         {
-            Jotunn.Entities.CustomLocalization loc = Jotunn.Managers.LocalizationManager.Instance.GetLocalization();
+            CustomLocalization loc = LocalizationManager.Instance.GetLocalization();
 
             // The language is held in a local because AddTranslation takes it by reference.
             string language = "English";
