@@ -76,7 +76,7 @@ internal static class PluginConfig
 
         // Local-only: each machine (client, dedicated server, or single player) logs its own view.
         DebugLogging = Sync.AddConfigEntry(config, DebugSection, "DebugLogging", false,
-            new ConfigDescription("Verbose logging for testing. Local only.", null, Array.Empty<object>()),
+            new ConfigDescription("Verbose logging for testing. Local only."),
             ConfigSyncMode.IgnoreSync, true).SourceConfig;
 
         config.Save();
@@ -111,14 +111,14 @@ internal static class PluginConfig
     private static ConfigEntry<T> Server<T>(ConfigFile config, string section, string key, T value, string description)
     {
         return Sync.AddConfigEntry(config, section, key, value,
-            new ConfigDescription(description, null, Array.Empty<object>()),
+            new ConfigDescription(description),
             ConfigSyncMode.ServerOnly, true).SourceConfig;
     }
 
     private static ConfigEntry<T> Client<T>(ConfigFile config, string section, string key, T value, string description)
     {
         return Sync.AddConfigEntry(config, section, key, value,
-            new ConfigDescription(description, null, Array.Empty<object>()),
+            new ConfigDescription(description),
             ConfigSyncMode.IgnoreSync, true).SourceConfig;
     }
 
