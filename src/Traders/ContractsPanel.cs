@@ -361,7 +361,7 @@ namespace TraderContracts.Traders
                 }
                 // The row index counts only cards actually created, so a contract skipped for a
                 // missing item leaves no gap.
-                int column = Shown.Count;
+                int row = Shown.Count;
 
                 var card = UnityEngine.Object.Instantiate(_template, _listRoot);
                 card.SetActive(true);
@@ -371,7 +371,7 @@ namespace TraderContracts.Traders
                 // card 280 wide, x is 10, so card 0 sits at (10, -10) and card 2 at (10, -2 ×
                 // spacing - 10).
                 float x = (_listRoot.rect.width - rect.rect.width) / 2f;
-                rect.anchoredPosition = new Vector2(x, column * -spacing - x);
+                rect.anchoredPosition = new Vector2(x, row * -spacing - x);
 
                 bool affordable = contract.ContractPrice <= coins;
                 string name = TraderOffers.ContractName(contract, item);
