@@ -245,7 +245,7 @@ namespace TraderContracts.Network
                     // Only Spawn needs a valid trader kind; Remove has no argument check.
                     if (packet.Op == AdminOp.Spawn && TraderKinds.FromArgument(packet.Argument) == TraderKind.None)
                     {
-                        SendTo(sender, AdminPacket.Reply(packet.Op, false, "", "Usage: tc_spawn <saga|astrid>"));
+                        SendTo(sender, AdminPacket.Reply(packet.Op, false, "", "Usage: " + CommandArgs.SpawnUsage));
                         return;
                     }
 
@@ -279,7 +279,7 @@ namespace TraderContracts.Network
         {
             // "self" in any letter case means the author; any other name is looked up among online
             // players, and 0 means nobody was found.
-            long targetPeer = string.Equals(packet.Target, "self", System.StringComparison.OrdinalIgnoreCase) ? sender : FindPeerByName(packet.Target);
+            long targetPeer = string.Equals(packet.Target, CommandArgs.Self, System.StringComparison.OrdinalIgnoreCase) ? sender : FindPeerByName(packet.Target);
             // A found peer can still have no name, for example "self" sent by a dedicated server's
             // own UID; that case is treated the same as a player who is offline.
             string targetName = targetPeer != 0 ? PeerName(targetPeer) : null;
@@ -294,7 +294,7 @@ namespace TraderContracts.Network
             List<string> keys = new List<string>();
             // "all" is read for every op: Grant and Unlock expand it into keys here, Revoke passes
             // it on as a flag, and List only records it in the Pending entry.
-            bool allContracts = string.Equals(packet.Argument, "all", System.StringComparison.OrdinalIgnoreCase);
+            bool allContracts = string.Equals(packet.Argument, CommandArgs.All, System.StringComparison.OrdinalIgnoreCase);
 
             if (packet.Op == AdminOp.Grant)
             {
@@ -540,7 +540,7 @@ namespace TraderContracts.Network
                 // The entry is gone, so if the target's answer arrives later, ServerApplied finds
                 // nothing and ignores it.
                 CommandLogFile.Append($"FAILED {pending.AdminName}: {CommandName(pending.Op)} {pending.TargetName} (no answer)");
-                SendTo(pending.AdminPeer, AdminPacket.Reply(pending.Op, false, "", "No answer from " + pending.TargetName + " (left the game, or doesn't have Trader Contracts 1.0.1?)."));
+                SendTo(pending.AdminPeer, AdminPacket.Reply(pending.Op, false, "", "No answer from " + pending.TargetName + " (left the game, or doesn't have Trader Contracts " + Plugin.PluginVersion + "?)."));
             }
         }
 
