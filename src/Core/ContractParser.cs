@@ -4,7 +4,7 @@
  * gives a single FileError. Each list item goes to ReadRow, which maps keys to the F names through
  * Canonical and Aliases, converts the values, and collects per-row Problems and file-wide
  * Warnings. ContractWriter writes the F field names back out, and ContractText builds trader
- * names, tooltips and the listcontracts report from a ContractCatalog and a player's keys. Offers
+ * names, tooltips and the tc_list report from a ContractCatalog and a player's keys. Offers
  * uses caller-supplied key predicates to split enabled contracts into buyable and owned, and Keys
  * provides the TC_ prefix that links an item to the key a player holds.
  */
@@ -19,7 +19,7 @@ using YamlDotNet.RepresentationModel;
 namespace TraderContracts.Core
 {
     /// <summary>
-    /// Reads a traders_contracts.yml. YAML is used so the numbers (price, quality, stack) are real numbers,
+    /// Reads a contracts.yaml. YAML is used so the numbers (price, quality, stack) are real numbers,
     /// rather than a hand-rolled splitter.
     ///
     /// Unknown fields are ignored and reported as warnings. A field given twice in one entry keeps its last value.
@@ -409,7 +409,7 @@ namespace TraderContracts.Core
         }
 
         /// <summary>
-        /// Pure text for listcontracts. ownedKeys is every key the chosen player holds; contract keys the
+        /// Pure text for tc_list. ownedKeys is every key the chosen player holds; contract keys the
         /// catalog does not offer any more are listed separately.
         /// </summary>
         public static List<string> ListLines(string playerName, ContractCatalog catalog, IEnumerable<string> ownedKeys, UnlockMode mode)
@@ -471,7 +471,7 @@ namespace TraderContracts.Core
         }
     }
 
-    /// <summary>Writes the catalog back out as a traders_contracts.yml file.</summary>
+    /// <summary>Writes the catalog back out as a contracts.yaml file.</summary>
     public static class ContractWriter
     {
         /// <summary>
