@@ -25,7 +25,7 @@ internal static class PluginConfig
     /// ModRequired and MinimumRequiredVersion tell the sync library that peers must run at least
     /// this mod's minimum compatible version.
     /// </summary>
-    public static readonly ConfigSync Sync = new("ValvoVex.TraderContracts")
+    public static readonly ConfigSync Sync = new(Plugin.PluginGuid)
     {
         DisplayName = Plugin.PluginName,
         CurrentVersion = Plugin.PluginVersion,
